@@ -1,0 +1,3 @@
+namespace MyAnime.Core;
+
+public sealed record OnlineResult(int TmdbId, string Title, string OriginalTitle, int? Year, string PosterPath, bool Owned);
