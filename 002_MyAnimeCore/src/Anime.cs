@@ -3,6 +3,15 @@ using System.Collections.Generic;
 
 namespace MyAnime.Core;
 
+/// <summary>Stored as an int; anime.status defaults to 0, so a new show starts « À voir ».</summary>
+public enum WatchStatus { AVoir, EnCours, EnPause, Termine, Abandonne }
+
+/// <summary>
+/// A layout's mode (season.mode) and a show's chosen split (anime.season_mode). The SQL forces 1
+/// when there is no Japanese layout and defaults to 0, so the Japanese split shows first when it exists.
+/// </summary>
+public enum SeasonMode { Japonais = 0, Tmdb = 1, TmdbOnly = Tmdb, Both = Japonais }
+
 public sealed class Anime
 {
     public long Id { get; set; }

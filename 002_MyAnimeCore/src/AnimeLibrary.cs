@@ -117,7 +117,7 @@ public sealed class AnimeLibrary
         if (Repository.ContainsTmdb(tmdbId))
             throw new InvalidOperationException("Cet animé est déjà dans ta collection.");
 
-        var imported = await new TmdbImporter(client).ImportAsync(tmdbId, complete: true, ct).ConfigureAwait(false);
+        var imported = await new TmdbImporter(client).ImportAsync(tmdbId, withPoster: true, ct).ConfigureAwait(false);
         return Repository.Add(imported.Anime, imported.TmdbLayout, imported.JapaneseLayout);
     }
 
@@ -127,7 +127,7 @@ public sealed class AnimeLibrary
     {
         var client = Tmdb;
         if (client == null) return 0;
-        var all = Repository.GetAll(archived: false);
+        var all = Repository.GetAll(withPosters: false);
         // A missing, unparseable or below-3 rules version forces every non-archived title to be
         // refreshed, not only stale ones.
         bool rulesChanged = !int.TryParse(Repository.GetMeta(RulesKey), out var version) || version < 3;
@@ -138,7 +138,7 @@ public sealed class AnimeLibrary
             progress?.Report(a.DisplayTitle);
             // No per-title catch: one failure aborts the loop, and the version is not written, so
             // the next run redoes everything.
-            var im = await importer.ImportAsync(a.TmdbId, complete: true, ct);
+            var im = await importer.ImportAsync(a.TmdbId, withPoster: true, ct);
             Repository.UpdateFromTmdb(a.Id, im.Anime, im.TmdbLayout, im.JapaneseLayout);
             n++;
         }
@@ -159,7 +159,7 @@ public sealed class AnimeLibrary
     public async Task<UpdateReport> UpdateAllAsync(IProgress<UpdateProgress>? progress = null, CancellationToken ct = default)
     {
         var client = Tmdb ?? throw new InvalidOperationException("Clé TMDB absente : ajoute-la dans les Réglages.");
-        var all = Repository.GetAll(archived: false);
+        var all = Repository.GetAll(withPosters: false);
 
         // Compte d'épisodes visibles avant (Spéciaux exclus) + libellé du prochain épisode
         int CountVisible(long id)
@@ -176,7 +176,7 @@ public sealed class AnimeLibrary
         async Task<ImportedAnime> Download(Anime a)
         {
             await gate.WaitAsync(ct).ConfigureAwait(false);
-            try { return await importer.ImportAsync(a.TmdbId, complete: true, ct).ConfigureAwait(false); }
+            try { return await importer.ImportAsync(a.TmdbId, withPoster: true, ct).ConfigureAwait(false); }
             finally { gate.Release(); }
         }
         // All downloads start here, but the gate lets only Parallel of them run at once. Awaiting
@@ -200,7 +200,7 @@ public sealed class AnimeLibrary
         if (failed.Count == 0)
             Repository.SetMeta(RulesKey, 3.ToString());
 
-        var changes = Repository.GetAll(archived: false)
+        var changes = Repository.GetAll(withPosters: false)
             .Where(a => before.ContainsKey(a.Id))
             .Select(a => new { a, n = CountVisible(a.Id) - before[a.Id].Item1, meta = before[a.Id].Item2 })
             .Where(x => x.n > 0 || (x.a.NextEpisodeLabel is { } nx && nx != x.meta))

@@ -169,6 +169,8 @@ public class TmdbException : Exception
 public sealed class TmdbKeyRejectedException()
     : TmdbException("Clé TMDB refusée par TMDB. Vérifie-la dans les Réglages.");
 
+public enum TmdbKeyKind { ApiKey, ReadAccessToken }
+
 /// <summary>
 /// Turns what the user pasted into one of the two key shapes TMDB understands.
 /// </summary>
