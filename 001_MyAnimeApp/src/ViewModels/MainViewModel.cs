@@ -41,11 +41,11 @@ public sealed partial class MainViewModel : ObservableObject
         StatusFilters = new ObservableCollection<StatusFilter>
         {
             new("Tous"),
-            new(WatchStatusLabels.Label(WatchStatus.Watching), WatchStatus.Watching),
-            new(WatchStatusLabels.Label(WatchStatus.Planned), WatchStatus.Planned),
-            new(WatchStatusLabels.Label(WatchStatus.Completed), WatchStatus.Completed),
-            new(WatchStatusLabels.Label(WatchStatus.Paused), WatchStatus.Paused),
-            new(WatchStatusLabels.Label(WatchStatus.Dropped), WatchStatus.Dropped),
+            new(WatchStatusLabels.Label(WatchStatus.EnCours), WatchStatus.EnCours),
+            new(WatchStatusLabels.Label(WatchStatus.AVoir), WatchStatus.AVoir),
+            new(WatchStatusLabels.Label(WatchStatus.Termine), WatchStatus.Termine),
+            new(WatchStatusLabels.Label(WatchStatus.EnPause), WatchStatus.EnPause),
+            new(WatchStatusLabels.Label(WatchStatus.Abandonne), WatchStatus.Abandonne),
         };
         // Gives "Tout", "#", then A–Z, 28 entries. Index 0 must stay "Tout".
         Letters = new ObservableCollection<LetterFilter>(
@@ -260,4 +260,23 @@ public sealed partial class MainViewModel : ObservableObject
         Detail = null;
         Reload();
     }
+}
+
+/// <summary>A sidebar entry: "Tous" has no status; Count covers the whole collection.</summary>
+public sealed partial class StatusFilter(string label, WatchStatus? status = null) : ObservableObject
+{
+    public string Label { get; } = label;
+    public WatchStatus? Status { get; } = status;
+
+    [ObservableProperty] private int _count;
+    [ObservableProperty] private bool _isSelected;
+}
+
+/// <summary>A letter of the bar: "Tout", "#", then A to Z; disabled when no title starts with it.</summary>
+public sealed partial class LetterFilter(string label) : ObservableObject
+{
+    public string Label { get; } = label;
+
+    [ObservableProperty] private bool _isEnabled;
+    [ObservableProperty] private bool _isSelected;
 }
