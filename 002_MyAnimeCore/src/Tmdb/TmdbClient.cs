@@ -15,8 +15,9 @@ namespace MyAnime.Core.Tmdb;
 /// </summary>
 public sealed class TmdbClient : IDisposable
 {
-    private const string ApiBase = "https://api.themoviedb.org/3/";
-    private const string ImageBase = "https://image.tmdb.org/t/p/w342";
+    // MYANIME_TMDB_URL (for example http://127.0.0.1:5055/) points a new client at a TMDB stand-in.
+    private readonly string ApiBase = (Environment.GetEnvironmentVariable("MYANIME_TMDB_URL") ?? "https://api.themoviedb.org/") + "3/";
+    private readonly string ImageBase = (Environment.GetEnvironmentVariable("MYANIME_TMDB_URL") ?? "https://image.tmdb.org/") + "t/p/w342";
     private const string Lang = "fr-FR";
 
     /// <summary>
