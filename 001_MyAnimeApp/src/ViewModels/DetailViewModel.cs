@@ -53,7 +53,12 @@ public sealed partial class DetailViewModel : ObservableObject
     public ObservableCollection<SeasonTab> Tabs { get; } = [];
     public ObservableCollection<EpisodeTile> Episodes { get; } = [];
 
-    partial void OnStatusChanged(StatusOption value) => Save();
+    // The ComboBox writes null back when the screen closes and its list goes; that is no choice.
+    partial void OnStatusChanged(StatusOption value)
+    {
+        if (value is not null) Save();
+    }
+
     partial void OnRatingChanged(int value) => Save();
     partial void OnCommentChanged(string? value) => Save();
 
@@ -79,12 +84,11 @@ public sealed partial class DetailViewModel : ObservableObject
         // The Japanese split is shown with the TMDB specials it lacks; TMDB's own split as stored.
         _layout = JapaneseSplit ? _library.Repository.GetDisplayLayout(Anime.Id) : _library.Repository.GetLayout(Anime.Id, SeasonMode.Tmdb);
         Tabs.Clear();
+        Episodes.Clear();
         foreach (var (season, i) in (_layout?.Seasons ?? []).Select((s, i) => (s, i)))
             Tabs.Add(new SeasonTab(i, season));
-        _seen = _library.Repository.GetSeen(Anime.Id);
-        Episodes.Clear();
-        if (Tabs.Count > 0) SelectTab(Tabs[0]);
         RefreshSeen();
+        if (Tabs.Count > 0) SelectTab(Tabs[0]);
     }
 
     [RelayCommand]
