@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Http.Headers;
 using MyAnime.Core;
 using MyAnime.Core.Tmdb;
 using static MyAnime.Core.Tests.TempDb;
@@ -91,6 +93,30 @@ public class RulesTests
         Assert.Null(TmdbKeys.Detect(null));
         Assert.Equal("…CDEF", TmdbKeys.Hint("0123456789abcdef0123456789ABCDEF "));
         Assert.Throws<ArgumentException>(() => new TmdbClient("pas une clé"));
+    }
+
+    [Fact]
+    public async Task Tmdb_client_retries_too_many_requests_three_times()
+    {
+        var replies = new Queue<HttpStatusCode>([HttpStatusCode.TooManyRequests, HttpStatusCode.OK]);
+        using var client = new TmdbClient("0123456789abcdef0123456789abcdef", new HttpClient(new Replies(replies)));
+        Assert.True(await client.CheckKeyAsync());
+
+        replies.Clear();
+        for (var i = 0; i < 5; i++) replies.Enqueue(HttpStatusCode.TooManyRequests);
+        await Assert.ThrowsAsync<TmdbException>(() => client.CheckKeyAsync());
+        Assert.Single(replies);
+    }
+
+    /// <summary>Answers each request with the next status, asking for no wait before a retry.</summary>
+    private sealed class Replies(Queue<HttpStatusCode> statuses) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            var reply = new HttpResponseMessage(statuses.Dequeue()) { Content = new StringContent("""{"success":true}""") };
+            reply.Headers.RetryAfter = new RetryConditionHeaderValue(TimeSpan.Zero);
+            return Task.FromResult(reply);
+        }
     }
 
     [Fact]
