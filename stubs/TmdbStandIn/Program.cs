@@ -1,7 +1,8 @@
-// Stand-in for TMDB (its v3 API under 3/ and its image host under t/p/w342/), for tests and local
-// runs, since TMDB cannot be reached here. It serves the shows of its data file (tmdb-data.json, or
-// the file named by --data), read again at each request, in TMDB's snake_case shapes with only the
-// fields MyAnime's TmdbClient reads. Episodes are numbered by their place in their season.
+// Stand-in for TMDB (its v3 API under 3/ and its image host under t/p/w185/ and t/p/w342/), for
+// tests and local runs, since TMDB cannot be reached here. It serves the shows of its data file
+// (tmdb-data.json, or the file named by --data), read again at each request, in TMDB's snake_case
+// shapes with only the fields MyAnime's TmdbClient reads. Episodes are numbered by their place in
+// their season.
 using System.Globalization;
 using System.Text;
 using System.Text.Json;
@@ -102,8 +103,8 @@ public static class TmdbStandIn
             });
         });
 
-        // The image host takes no key.
-        app.MapGet("/t/p/w342/{file}", (string file) =>
+        // The image host takes no key; search thumbnails (w185) and covers (w342) get the same file.
+        app.MapGet("/t/p/{size:regex(^w(185|342)$)}/{file}", (string file) =>
         {
             var path = Path.Combine(AppContext.BaseDirectory, "posters", Path.GetFileName(file));
             return File.Exists(path) ? Results.File(path, "image/png") : Results.NotFound();

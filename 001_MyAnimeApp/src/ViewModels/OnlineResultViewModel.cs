@@ -14,7 +14,7 @@ public sealed partial class OnlineResultViewModel : ObservableObject
         // string.
         Subtitle = string.Join(" · ", new[] { r.OriginalTitle, r.Year?.ToString() }.Where(s => !string.IsNullOrWhiteSpace(s)));
         YearText = r.Year?.ToString() ?? "?";
-        PosterUrl = r.PosterPath == null ? null : "https://image.tmdb.org/t/p/w185" + r.PosterPath;
+        PosterUrl = r.PosterPath == null ? null : (Environment.GetEnvironmentVariable("MYANIME_TMDB_URL") ?? "https://image.tmdb.org/") + "t/p/w185" + r.PosterPath;
         // Setting the field directly raises no change notification during construction.
         _owned = r.Owned;
     }
