@@ -18,11 +18,13 @@ public partial class App : Application
     {
         base.OnStartup(e);
         // Marking it handled keeps the app running after a UI-thread exception; only the message
-        // is shown.
+        // is shown. Before the main window exists (MyAnime.db that cannot be opened, say), no
+        // window would ever close, so the app stops instead of staying on unseen.
         DispatcherUnhandledException += (_, ex) =>
         {
             MessageBox.Show(ex.Exception.Message, "MyAnime", MessageBoxButton.OK, MessageBoxImage.Warning);
             ex.Handled = true;
+            if (MainWindow is null) Shutdown();
         };
 
         _repo = new AnimeRepository(AppPaths.Database);

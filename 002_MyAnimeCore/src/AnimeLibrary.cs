@@ -86,7 +86,9 @@ public sealed class AnimeLibrary
         // Read once so that swapping Tmdb mid-search does not mix clients.
         var tmdb = Tmdb;
         if (tmdb is null || string.IsNullOrWhiteSpace(query)) return Array.Empty<OnlineResult>();
-        var resp = await tmdb.SearchTvAsync(query.Trim(), ct).ConfigureAwait(false);
+        // No ConfigureAwait(false) on the awaits before AllTmdbIds: the repository's one connection
+        // is the caller's, so it is read on the caller's thread, as the update loops write on it.
+        var resp = await tmdb.SearchTvAsync(query.Trim(), ct);
         // Keywords are fetched only for results the heuristic alone rejects. The others get no
         // entry in kw, so they are checked again with null.
         var candidates = resp.Results.Where(r => !r.IsAnime(null)).ToList();
@@ -98,7 +100,7 @@ public sealed class AnimeLibrary
                                                           .Results.Select(k => k.Id).ToHashSet()); }
             catch (Exception) when (!ct.IsCancellationRequested) { return (r.Id, (IReadOnlyCollection<int>)Array.Empty<int>()); }
         });
-        var kw = (await Task.WhenAll(keywordTasks).ConfigureAwait(false)).ToDictionary(k => k.Item1, k => k.Item2);
+        var kw = (await Task.WhenAll(keywordTasks)).ToDictionary(k => k.Item1, k => k.Item2);
 
         var owned = Repository.AllTmdbIds();
         return resp.Results
@@ -117,7 +119,8 @@ public sealed class AnimeLibrary
         if (Repository.ContainsTmdb(tmdbId))
             throw new InvalidOperationException("Cet animé est déjà dans ta collection.");
 
-        var imported = await new TmdbImporter(client).ImportAsync(tmdbId, withPoster: true, ct).ConfigureAwait(false);
+        // Back on the caller's thread, which owns the repository's one connection.
+        var imported = await new TmdbImporter(client).ImportAsync(tmdbId, withPoster: true, ct);
         return Repository.Add(imported.Anime, imported.TmdbLayout, imported.JapaneseLayout);
     }
 
