@@ -10,7 +10,7 @@ public enum WatchStatus { AVoir, EnCours, EnPause, Termine, Abandonne }
 /// A layout's mode (season.mode) and a show's chosen split (anime.season_mode). The SQL forces 1
 /// when there is no Japanese layout and defaults to 0, so the Japanese split shows first when it exists.
 /// </summary>
-public enum SeasonMode { Japonais = 0, Tmdb = 1, TmdbOnly = Tmdb, Both = Japonais }
+public enum SeasonMode { Japonais = 0, Tmdb = 1 }
 
 public sealed class Anime
 {

@@ -32,7 +32,7 @@ public sealed class TempDb : IDisposable
         return Repo.Add(new Anime
         {
             TmdbId = tmdbId, TitleFr = titleFr, TitleOriginal = original ?? titleFr, Year = 2020,
-            SeasonMode = SeasonMode.Both, HasJapaneseLayout = true,
+            SeasonMode = SeasonMode.Japonais, HasJapaneseLayout = true,
             AddedAt = DateTime.UtcNow, FetchedAt = DateTime.UtcNow,
         }, tmdb, jp);
     }

@@ -112,7 +112,7 @@ public sealed class TmdbImporter(TmdbClient client)
             TmdbStatus = d.Status,
             PosterPath = d.PosterPath,
             Poster = withPoster ? await client.GetPosterAsync(d.PosterPath, ct).ConfigureAwait(false) : null,
-            SeasonMode = jpLayout is null ? SeasonMode.TmdbOnly : SeasonMode.Both,
+            SeasonMode = jpLayout is null ? SeasonMode.Tmdb : SeasonMode.Japonais,
             HasJapaneseLayout = jpLayout is not null,
             NextEpisodeDate = TmdbDates.Parse(d.NextEpisodeToAir?.AirDate),
             NextEpisodeLabel = NextLabel(d.NextEpisodeToAir, jpLayout ?? tmdbLayout),
