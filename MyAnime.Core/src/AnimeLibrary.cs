@@ -131,9 +131,9 @@ public sealed class AnimeLibrary
         var client = Tmdb;
         if (client == null) return 0;
         var all = Repository.GetAll(withPosters: false);
-        // A missing, unparseable or below-3 rules version forces every non-archived title to be
-        // refreshed, not only stale ones.
-        bool rulesChanged = !int.TryParse(Repository.GetMeta(RulesKey), out var version) || version < 3;
+        // A missing, unparseable or older rules version forces every title to be refreshed, not
+        // only stale ones.
+        bool rulesChanged = !int.TryParse(Repository.GetMeta(RulesKey), out var version) || version < SeasonRules.Version;
         var importer = new TmdbImporter(client);
         int n = 0;
         foreach (var a in all.Where(a => rulesChanged || DateTime.UtcNow - a.FetchedAt > MaxCacheAge))
@@ -146,12 +146,12 @@ public sealed class AnimeLibrary
             n++;
         }
         if (rulesChanged)
-            Repository.SetMeta(RulesKey, 3.ToString());
+            Repository.SetMeta(RulesKey, SeasonRules.Version.ToString());
         return n;
     }
 
     // ------------------------------------------------------------------
-    // Mise à jour de toute la collection depuis TMDB (P1)
+    // Mise à jour de toute la collection depuis TMDB
     // ------------------------------------------------------------------
 
     /// Re-télécharge la fiche TMDB de chaque animé (4 en parallèle), remplace le cache de la
@@ -201,7 +201,7 @@ public sealed class AnimeLibrary
         // The rules version is recorded only when every title succeeded. Otherwise
         // RefreshStaleAsync will redo them all.
         if (failed.Count == 0)
-            Repository.SetMeta(RulesKey, 3.ToString());
+            Repository.SetMeta(RulesKey, SeasonRules.Version.ToString());
 
         var changes = Repository.GetAll(withPosters: false)
             .Where(a => before.ContainsKey(a.Id))
