@@ -16,8 +16,8 @@ namespace MyAnime.Core.Tmdb;
 public sealed class TmdbClient : IDisposable
 {
     // MYANIME_TMDB_URL (for example http://127.0.0.1:5055/) points a new client at a TMDB stand-in.
-    private readonly string ApiBase = (Environment.GetEnvironmentVariable("MYANIME_TMDB_URL") ?? "https://api.themoviedb.org/") + "3/";
-    private readonly string ImageBase = (Environment.GetEnvironmentVariable("MYANIME_TMDB_URL") ?? "https://image.tmdb.org/") + "t/p/w342";
+    private readonly string _apiBase = (Environment.GetEnvironmentVariable("MYANIME_TMDB_URL") ?? "https://api.themoviedb.org/") + "3/";
+    private readonly string _imageBase = (Environment.GetEnvironmentVariable("MYANIME_TMDB_URL") ?? "https://image.tmdb.org/") + "t/p/w342";
     private const string Lang = "fr-FR";
 
     /// <summary>
@@ -100,7 +100,7 @@ public sealed class TmdbClient : IDisposable
 
         // The image host takes neither api_key nor the Bearer header. A failed status returns null
         // instead of throwing, so a missing poster never fails an import.
-        using var resp = await _http.GetAsync(ImageBase + posterPath, ct).ConfigureAwait(false);
+        using var resp = await _http.GetAsync(_imageBase + posterPath, ct).ConfigureAwait(false);
         if (!resp.IsSuccessStatusCode) return null;
         return await resp.Content.ReadAsByteArrayAsync(ct).ConfigureAwait(false);
     }
@@ -112,8 +112,8 @@ public sealed class TmdbClient : IDisposable
         // For example, "tv/5?language=fr-FR" becomes "…tv/5?language=fr-FR&api_key=…", and
         // "tv/5/keywords" becomes "…tv/5/keywords?api_key=…".
         var url = _isToken
-            ? ApiBase + relative
-            : $"{ApiBase}{relative}{separator}api_key={_apiKey}";
+            ? _apiBase + relative
+            : $"{_apiBase}{relative}{separator}api_key={_apiKey}";
 
         var attempt = 0;
         while (true)
