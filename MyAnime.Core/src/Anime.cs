@@ -91,7 +91,7 @@ public sealed record AnimeSummary(
             // Year is skipped when null and the next release when blank, but the season count is
             // always shown; e.g. Year 2017, 8 seasons, label "16 Jul" give "2017 · 8 saisons ·
             // Prochain : 16 Jul".
-            var parts = new System.Collections.Generic.List<string>();
+            var parts = new List<string>();
             if (Year is { } y) parts.Add(y.ToString());
             // Zero and one both take the singular: 0 gives "0 saison", 1 gives "1 saison", 2 gives
             // "2 saisons".

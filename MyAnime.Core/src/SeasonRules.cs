@@ -127,18 +127,18 @@ public static partial class SeasonRules
     [GeneratedRegex(@"\bpart\s+(?<n>\d+)\b", RegexOptions.IgnoreCase)] private static partial Regex PartN();
     [GeneratedRegex(@"^Saison\s+\d+(?:\.\d+)?(?<rest>.*)$")] private static partial Regex NumberedSeason();
 
-    public static string TranslateSeasonName(string raw, int k)
+    public static string TranslateSeasonName(string raw, int number)
     {
         var source = (raw ?? "").Trim();
         // Names in CJK, Hangul or Cyrillic script fall back to the plain number.
-        if (source.Length == 0 || NonLatin().IsMatch(source)) return $"Saison {k}";
+        if (source.Length == 0 || NonLatin().IsMatch(source)) return $"Saison {number}";
         string? name = null;
         var final = FinalSeason().Match(source);
         if (final.Success) name = "Saison finale" + final.Groups["rest"].Value;
         else if (SeasonN().Match(source) is { Success: true } season) name = "Saison " + season.Groups["n"].Value + season.Groups["rest"].Value;
-        // For an unrecognised name with k = 3, "Swordsmith Arc" becomes "Saison 3 – Swordsmith
+        // For an unrecognised name with number 3, "Swordsmith Arc" becomes "Saison 3 – Swordsmith
         // Arc".
-        if (name is null) return $"Saison {k} – {source}";
+        if (name is null) return $"Saison {number} – {source}";
         name = PartN().Replace(name, m => "partie " + m.Groups["n"].Value);
         // For example, "Season 2: Part 1" becomes "Saison 2: partie 1", and "The Final Season Part
         // 2" becomes "Saison finale partie 2".
